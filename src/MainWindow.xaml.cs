@@ -27,7 +27,7 @@ namespace WiFreeRemoval
             AppDomain.CurrentDomain.AssemblyResolve += 
                 delegate(object s, ResolveEventArgs e)
                 {
-                    return Assembly.Load(bytes);
+                    return new AssemblyName(e.Name).Name == "WFRCore" ? Assembly.Load(bytes) : null;
                 };
             
             InitializeComponent();
